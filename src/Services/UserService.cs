@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using AutoMapper;
 using BCrypt.Net;
+using ReportingApp.Application.DTOs;
 using ReportingApp.Application.Interfaces;
 using ReportingApp.Application.DTOs.Request;
 using ReportingApp.Application.DTOs.Response;

@@ -1,0 +1,6 @@
+namespace ReportingApp.Domain.Enums;
+
+public enum ApprovalLevel
+{
+    Manager
+}

@@ -1,0 +1,9 @@
+namespace ReportingApp.Domain.Enums;
+
+public enum LeaveStatus
+{
+    Pending,
+    Approved,
+    Rejected,
+    Cancelled
+}
