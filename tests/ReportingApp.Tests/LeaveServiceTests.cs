@@ -86,7 +86,8 @@ public class LeaveServiceTests : IDisposable
         var approved = await Decide(manager.Id, first.Id, LeaveStatus.Approved);
         Assert.Equal(LeaveStatus.Approved, approved!.Status);
         // No balance row yet: one is created from the leave type's default days.
-        Assert.Equal((12m, 3m), ((await Balance(user.Id)).TotalDays, (await Balance(user.Id)).UsedDays));
+        var created = await Balance(user.Id);
+        Assert.Equal((12m, 3m), (created.TotalDays, created.UsedDays));
 
         await Decide(manager.Id, second.Id, LeaveStatus.Approved);
         await Decide(manager.Id, second.Id, LeaveStatus.Approved);
