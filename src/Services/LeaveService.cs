@@ -61,9 +61,9 @@ namespace ReportingApp.Application.Services
             }
 
             // CRITICAL VALIDATION 2: Calculate available leave balance
-            var currentYear = DateTime.UtcNow.Year;
+            var leaveYear = request.StartDate.Year;
             var balances = await _unitOfWork.LeaveBalances.FindAsync(lb =>
-                lb.UserId == userId && lb.LeaveTypeId == request.LeaveTypeId && lb.Year == currentYear);
+                lb.UserId == userId && lb.LeaveTypeId == request.LeaveTypeId && lb.Year == leaveYear);
             var balance = balances.FirstOrDefault();
 
             var leaveType2 = await _unitOfWork.LeaveTypes.GetByIdAsync(request.LeaveTypeId);
@@ -113,9 +113,9 @@ namespace ReportingApp.Application.Services
             // Update balance if approved (only if status was changed to Approved)
             if (request.Status == LeaveStatus.Approved && previousStatus != LeaveStatus.Approved)
             {
-                var currentYear = DateTime.UtcNow.Year;
+                var leaveYear = leave.StartDate.Year;
                 var balances = await _unitOfWork.LeaveBalances.FindAsync(lb =>
-                    lb.UserId == leave.UserId && lb.LeaveTypeId == leave.LeaveTypeId && lb.Year == currentYear);
+                    lb.UserId == leave.UserId && lb.LeaveTypeId == leave.LeaveTypeId && lb.Year == leaveYear);
                 var balance = balances.FirstOrDefault();
 
                 if (balance != null)
@@ -135,7 +135,7 @@ namespace ReportingApp.Application.Services
                         {
                             UserId = leave.UserId,
                             LeaveTypeId = leave.LeaveTypeId,
-                            Year = currentYear,
+                            Year = leaveYear,
                             TotalDays = leaveType.DefaultDays,
                             UsedDays = leave.NumberOfDays,
                             CreatedAt = DateTime.UtcNow
@@ -143,6 +143,11 @@ namespace ReportingApp.Application.Services
                         await _unitOfWork.LeaveBalances.AddAsync(newBalance);
                     }
                 }
+            }
+            // An approved leave that is rejected or cancelled gives its days back
+            else if (previousStatus == LeaveStatus.Approved && request.Status != LeaveStatus.Approved)
+            {
+                await RestoreUsedDaysAsync(leave);
             }
             
             var approval = new LeaveApproval
@@ -286,11 +291,26 @@ namespace ReportingApp.Application.Services
             var leave = await _unitOfWork.LeaveApplications.GetByIdAsync(id);
             if (leave == null || leave.UserId != userId) return false;
 
+            if (leave.Status == LeaveStatus.Approved)
+                await RestoreUsedDaysAsync(leave);
             leave.Status = LeaveStatus.Cancelled;
             leave.UpdatedAt = DateTime.UtcNow;
             await _unitOfWork.LeaveApplications.UpdateAsync(leave);
             await _unitOfWork.SaveChangesAsync();
             return true;
+        }
+
+        // Takes an approved leave's days off the used days of its year's balance
+        private async Task RestoreUsedDaysAsync(LeaveApplication leave)
+        {
+            var balances = await _unitOfWork.LeaveBalances.FindAsync(lb =>
+                lb.UserId == leave.UserId && lb.LeaveTypeId == leave.LeaveTypeId && lb.Year == leave.StartDate.Year);
+            var balance = balances.FirstOrDefault();
+            if (balance == null) return;
+
+            balance.UsedDays -= leave.NumberOfDays;
+            balance.UpdatedAt = DateTime.UtcNow;
+            await _unitOfWork.LeaveBalances.UpdateAsync(balance);
         }
 
         private async Task<LeaveApplicationResponse> MapToResponse(LeaveApplication leave)

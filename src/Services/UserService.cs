@@ -445,15 +445,15 @@ namespace ReportingApp.Application.Services
             {
                 if (currentSalary != null)
                 {
-                    currentSalary.PerKmCharges = request.PerKmCharges;
-                    currentSalary.DA = request.DA;
-                    currentSalary.TA = request.TA;
-                    currentSalary.BasicSalary = request.BasicSalary;
-                    currentSalary.HRA = request.HRA;
-                    currentSalary.MedicalAllowance = request.MedicalAllowance;
-                    currentSalary.OtherAllowances = request.OtherAllowances;
-                    currentSalary.PFDeduction = request.PFDeduction;
-                    currentSalary.OtherDeductions = request.OtherDeductions;
+                    currentSalary.PerKmCharges = request.PerKmCharges ?? currentSalary.PerKmCharges;
+                    currentSalary.DA = request.DA ?? currentSalary.DA;
+                    currentSalary.TA = request.TA ?? currentSalary.TA;
+                    currentSalary.BasicSalary = request.BasicSalary ?? currentSalary.BasicSalary;
+                    currentSalary.HRA = request.HRA ?? currentSalary.HRA;
+                    currentSalary.MedicalAllowance = request.MedicalAllowance ?? currentSalary.MedicalAllowance;
+                    currentSalary.OtherAllowances = request.OtherAllowances ?? currentSalary.OtherAllowances;
+                    currentSalary.PFDeduction = request.PFDeduction ?? currentSalary.PFDeduction;
+                    currentSalary.OtherDeductions = request.OtherDeductions ?? currentSalary.OtherDeductions;
                     currentSalary.UpdatedAt = DateTime.UtcNow;
                     await _unitOfWork.UserSalaryDetails.UpdateAsync(currentSalary);
                 }

@@ -63,7 +63,7 @@ public class LeaveServiceTests : IDisposable
     {
         var user = await _app.CreateUser("asha", TestApp.Employee);
         await _app.UnitOfWork.LeaveBalances.AddAsync(new LeaveBalance
-            { UserId = user.Id, LeaveTypeId = CasualLeave, Year = DateTime.UtcNow.Year, TotalDays = 12, UsedDays = 10 });
+            { UserId = user.Id, LeaveTypeId = CasualLeave, Year = Monday.Year, TotalDays = 12, UsedDays = 10 });
         await _app.UnitOfWork.SaveChangesAsync();
 
         var tooMany = await Assert.ThrowsAsync<ValidationException>(() => Apply(user.Id, 0, 2));
@@ -85,13 +85,16 @@ public class LeaveServiceTests : IDisposable
 
         var approved = await Decide(manager.Id, first.Id, LeaveStatus.Approved);
         Assert.Equal(LeaveStatus.Approved, approved!.Status);
-        // No balance row yet: one is created from the leave type's default days.
+        // No balance row yet: one is created for the leave's year from the leave type's default days.
         var created = await Balance(user.Id);
-        Assert.Equal((12m, 3m), (created.TotalDays, created.UsedDays));
+        Assert.Equal((Monday.Year, 12m, 3m), (created.Year, created.TotalDays, created.UsedDays));
 
         await Decide(manager.Id, second.Id, LeaveStatus.Approved);
         await Decide(manager.Id, second.Id, LeaveStatus.Approved);
         Assert.Equal(5, (await Balance(user.Id)).UsedDays);
+        // Rejecting an approved leave gives its days back.
+        await Decide(manager.Id, first.Id, LeaveStatus.Rejected);
+        Assert.Equal(2, (await Balance(user.Id)).UsedDays);
         Assert.Null(await Decide(manager.Id, 999, LeaveStatus.Approved));
     }
 
@@ -174,5 +177,11 @@ public class LeaveServiceTests : IDisposable
         Assert.Equal(LeaveStatus.Pending, (await _app.Leaves.GetByIdAsync(leave.Id))!.Status);
         Assert.True(await _app.Leaves.CancelAsync(leave.Id, asha.Id));
         Assert.Equal(LeaveStatus.Cancelled, (await _app.Leaves.GetByIdAsync(leave.Id))!.Status);
+
+        // Cancelling an approved leave gives its days back.
+        var approved = await Apply(asha.Id, 3, 4);
+        await Decide(asha.Id, approved.Id, LeaveStatus.Approved);
+        Assert.True(await _app.Leaves.CancelAsync(approved.Id, asha.Id));
+        Assert.Equal(0, (await Balance(asha.Id)).UsedDays);
     }
 }
