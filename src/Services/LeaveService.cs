@@ -66,11 +66,11 @@ namespace ReportingApp.Application.Services
                 lb.UserId == userId && lb.LeaveTypeId == request.LeaveTypeId && lb.Year == leaveYear);
             var balance = balances.FirstOrDefault();
 
-            var leaveType2 = await _unitOfWork.LeaveTypes.GetByIdAsync(request.LeaveTypeId);
-            if (leaveType2 == null)
+            var requestedLeaveType = await _unitOfWork.LeaveTypes.GetByIdAsync(request.LeaveTypeId);
+            if (requestedLeaveType == null)
                 throw new ValidationException("Invalid leave type selected");
 
-            decimal totalDays = balance?.TotalDays ?? leaveType2.DefaultDays;
+            decimal totalDays = balance?.TotalDays ?? requestedLeaveType.DefaultDays;
             decimal usedDays = balance?.UsedDays ?? 0;
             decimal availableDays = totalDays - usedDays;
 
@@ -78,7 +78,7 @@ namespace ReportingApp.Application.Services
             if (numberOfDays > availableDays)
             {
                 throw new ValidationException(
-                    $"You cannot apply for {numberOfDays} days of {leaveType2.TypeName}. " +
+                    $"You cannot apply for {numberOfDays} days of {requestedLeaveType.TypeName}. " +
                     $"You have only {availableDays} days remaining out of {(int)totalDays} days allocated."
                 );
             }

@@ -59,26 +59,26 @@ public class PayslipGenerationService
         var roleName = role?.RoleName ?? "N/A";
 
         // When several salary rows are flagged IsCurrent, only the first returned is used.
-        var payrollComponent = (await _unitOfWork.UserSalaryDetails.FindAsync(
+        var salaryDetails = (await _unitOfWork.UserSalaryDetails.FindAsync(
             d => d.UserId == userId && d.IsCurrent
         )).FirstOrDefault();
 
-        if (payrollComponent == null)
+        if (salaryDetails == null)
         {
             throw new Exception("User salary details not found");
         }
 
         // Missing salary components count as zero, so a partly filled record still produces a slip
         // instead of failing.
-        decimal basicSalary = payrollComponent.BasicSalary ?? 0;
-        decimal hra = payrollComponent.HRA ?? 0;
-        decimal da = payrollComponent.DA ?? 0;
-        decimal ta = payrollComponent.TA ?? 0;
-        decimal otherAllowances = payrollComponent.OtherAllowances ?? 0;
+        decimal basicSalary = salaryDetails.BasicSalary ?? 0;
+        decimal hra = salaryDetails.HRA ?? 0;
+        decimal da = salaryDetails.DA ?? 0;
+        decimal ta = salaryDetails.TA ?? 0;
+        decimal otherAllowances = salaryDetails.OtherAllowances ?? 0;
         
         decimal grossSalary = basicSalary + hra + da + ta + otherAllowances;
-        decimal pfDeduction = payrollComponent.PFDeduction ?? 0;
-        decimal otherDeductions = payrollComponent.OtherDeductions ?? 0;
+        decimal pfDeduction = salaryDetails.PFDeduction ?? 0;
+        decimal otherDeductions = salaryDetails.OtherDeductions ?? 0;
         decimal taxDeduction = CalculateTax(grossSalary);
         decimal totalDeductions = taxDeduction + pfDeduction + otherDeductions;
         // Net pay is not clamped, so deductions larger than gross give a negative net salary on
